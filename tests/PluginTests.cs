@@ -104,7 +104,7 @@ namespace LocalStoreClientSyncFix.Tests
             Assert.Equal("", Names(noRotation));
         }
 
-        // Local unlockables: Lights, TV, a null one, Shower without a shop node.
+        // Local unlockables: Lights, TV, a null one, one without a shop node.
         private static Terminal Client(bool spawned, bool host, params int[] ids)
         {
             List<UnlockableItem> unlockables = new List<UnlockableItem>
