@@ -24,7 +24,7 @@ namespace LocalStoreClientSyncFix.Tests
         }
 
         [Fact]
-        public void J1_AwakePatchesBothTerminalMethods()
+        public void AwakePatchesBothTerminalMethods()
         {
             Assert.Contains("Client store repair active", awakeLog);
             Terminal first = Client(true, false, 1, 0);
@@ -36,7 +36,7 @@ namespace LocalStoreClientSyncFix.Tests
         }
 
         [Fact]
-        public void J2_ClientStoreFollowsHostRotationInOrderWithDuplicates()
+        public void ClientStoreFollowsHostRotationInOrderWithDuplicates()
         {
             Terminal terminal = Client(true, false, 1, 0, 1);
             List<TerminalNode> list = terminal.ShipDecorSelection;
@@ -52,7 +52,7 @@ namespace LocalStoreClientSyncFix.Tests
         }
 
         [Fact]
-        public void J3_UnresolvedIdsAreLeftOutAndWarnedOncePerSet()
+        public void UnresolvedIdsAreLeftOutAndWarnedOncePerSet()
         {
             // 9 is out of range, 2 a null unlockable, 3 one without a shop node.
             Terminal terminal = Client(true, false, 9, 0, 2, 3);
@@ -73,7 +73,7 @@ namespace LocalStoreClientSyncFix.Tests
         }
 
         [Fact]
-        public void J4_RefreshFailureIsLoggedOnceAndTheTerminalStillRuns()
+        public void RefreshFailureIsLoggedOnceAndTheTerminalStillRuns()
         {
             Terminal terminal = Client(true, false, 0);
             StoreRotationNetworker.Instance.StoreRotation = new List<StoreRotationEntry> { null };
