@@ -36,9 +36,9 @@ namespace LocalStoreClientSyncFix
             Harmony harmony = new Harmony("local.storeclient.syncfix");
             try
             {
-                MethodInfo beginUsing = AccessTools.Method(typeof(Terminal), "BeginUsingTerminal", Type.EmptyTypes, null);
-                MethodInfo textProcess = AccessTools.Method(typeof(Terminal), "TextPostProcess", new[] { typeof(string), typeof(TerminalNode) }, null);
-                MethodInfo prefix = AccessTools.Method(typeof(Plugin), "RefreshClientStore", null, null);
+                MethodInfo beginUsing = AccessTools.Method(typeof(Terminal), "BeginUsingTerminal", Type.EmptyTypes);
+                MethodInfo textProcess = AccessTools.Method(typeof(Terminal), "TextPostProcess", new[] { typeof(string), typeof(TerminalNode) });
+                MethodInfo prefix = AccessTools.Method(typeof(Plugin), "RefreshClientStore");
                 rotationField = AccessTools.Field(typeof(StoreRotationNetworker), "<StoreRotation>k__BackingField");
                 if (beginUsing == null) throw new MissingMethodException("Terminal.BeginUsingTerminal()");
                 if (textProcess == null) throw new MissingMethodException("Terminal.TextPostProcess(string, TerminalNode)");
